@@ -17,9 +17,9 @@ public sealed record YubiKeyInfo(
 public static class YubiKeys
 {
     /// <summary>
-    /// Only 1 maps to Slot.One. Every other number means slot 2.
+    /// Only 1 maps to Slot.ShortPress. Every other number means slot 2.
     /// </summary>
-    internal static Slot ToSlot(int slot) => slot == 1 ? Slot.One : Slot.Two;
+    internal static Slot ToSlot(int slot) => slot == 1 ? Slot.ShortPress : Slot.LongPress;
 
     /// <summary>Den einzigen angeschlossenen YubiKey — mit klarer Meldung, wenn keiner steckt oder
     /// mehrere.</summary>
@@ -27,7 +27,7 @@ public static class YubiKeys
     {
         IYubiKeyDevice[] keys;
         try 
-            { keys = [.. YubiKeyDevice.FindByTransport(Transport.HidOtp)]; }
+            { keys = [.. YubiKeyDevice.FindByTransport(Transport.HidKeyboard)]; }
         catch (Exception ex) when (ex is not OutOfMemoryException)
             { throw new YubiKeyException(Localizer.Format("YubiKeys können nicht gesucht werden: {0}", ex.Message), ex); }
         // More than one key is rejected before checking for none, so the user is never left
@@ -71,7 +71,7 @@ public static class YubiKeys
         try
         {
             using var otp = new OtpSession(device);
-            otp.ConfigureChallengeResponse(Slot.Two)
+            otp.ConfigureChallengeResponse(Slot.LongPress)
                 .UseHmacSha1()
                 .UseKey(secret)
                 .UseButton(requireTouch)

@@ -3,6 +3,14 @@ using System.Text;
 
 namespace CodeSafe.Core;
 
+/// <summary>Ein Sicherheitsschlüssel mit Challenge-Response-Platz (HMAC-SHA1).</summary>
+public interface IChallengeResponseKey
+{
+    int Slot { get; }
+
+    byte[] Respond(byte[] challenge);
+}
+
 public sealed class HardwareKeyRequiredException(int slot)
     : Exception(Texts.T("Dieser Vault ist an einen Sicherheitsschlüssel gebunden. Stecken Sie den Schlüssel an und drücken Sie ggf. seinen Taster, wenn er blinkt."))
 {

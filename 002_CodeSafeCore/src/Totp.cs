@@ -7,6 +7,8 @@ using System.Text;
 
 namespace CodeSafe.Core;
 
+public enum TotpAlgorithm { Sha1, Sha256, Sha512 }
+
 /// <summary>TOTP per RFC 6238: HMAC-based decimal one-time codes.</summary>
 public sealed record TotpSpec(byte[] Secret, int Digits = 6, int Period = 30,
     TotpAlgorithm Algorithm = TotpAlgorithm.Sha1, string Issuer = "", string Account = "")

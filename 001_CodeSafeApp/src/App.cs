@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace CodeSafe.App;
+
+public sealed class App : Application
+{
+    [STAThread]
+    public static void Main(string[] args) { }
+}

@@ -380,9 +380,13 @@ public sealed class MainWindow : Window
 
     private void ManageTags()
     {
+        // Saved once the dialog is closed: a save may merge into a new vault instance, and the
+        // dialog lists the tags of the one it was given.
+        var before = Vault.Modified;
         TagManagerWindow? window = null;
         window = new TagManagerWindow(Vault, tag => RenameTag(window!, tag), tag => RemoveTag(window!, tag)) { Owner = this };
         window.ShowDialog();
+        if (Vault.Modified != before) Save();
     }
 
     private bool RenameTag(Window owner, string tag)
@@ -397,7 +401,6 @@ public sealed class MainWindow : Window
         int count = ReplaceTag(tag, name);
         if (count == 0) return false;
         Log(Localizer.Localize("Tag umbenannt"), name, Localizer.Format("vorher «{0}», {1} Einträge", tag, count));
-        Save();
         return true;
     }
 
@@ -406,7 +409,6 @@ public sealed class MainWindow : Window
         if (!Dialogs.Confirm(owner, Localizer.Format("Den Tag «{0}» von allen Einträgen entfernen? Die Einträge bleiben.", tag))
             || ReplaceTag(tag, "") == 0)
             return false;
-        Save();
         return true;
     }
 

@@ -144,7 +144,8 @@ public sealed class StartWindow : DialogBase
             _password.SelectAll();
         }
         catch (YubiKeyException ex) { ShowError(ex.Message); }
-        catch (VaultFormatException ex) { ShowError(ex.Message); }
+        // A key answering other than 20 bytes is refused before its answer is used.
+        catch (Exception ex) when (ex is VaultFormatException or System.Security.Cryptography.CryptographicException) { ShowError(ex.Message); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { ShowError(Localizer.Format("Die Datei konnte nicht gelesen werden: {0}", ex.Message)); }
         finally

@@ -1,9 +1,10 @@
+using CodeSafe.App;
 using CodeSafe.Core;
 using Xunit;
 
 namespace CodeSafe.Tests;
 
-// The only test that reads message texts: Texts.UseEnglish is one static switch for every test running alongside.
+// The only tests that read message texts: Texts.UseEnglish is one static switch for every test running alongside.
 public class TextsTests
 {
     [Fact]
@@ -19,6 +20,24 @@ public class TextsTests
         finally
         {
             Texts.UseEnglish = false;
+        }
+    }
+
+    [Fact]
+    public void LocalizerChoosesEnglishForAppAndCoreTexts()
+    {
+        Localizer.Set("en");
+        try
+        {
+            Assert.True(Localizer.English);
+            Assert.Equal("Vault locked", Localizer.Localize("Tresor gesperrt"));
+            Assert.Equal("Wrong master password, or the file was altered.", new WrongPasswordException().Message);
+            Localizer.Set("de");
+            Assert.Equal("Tresor gesperrt", Localizer.Localize("Tresor gesperrt"));
+        }
+        finally
+        {
+            Localizer.Set("de");
         }
     }
 }

@@ -67,7 +67,8 @@ public class VaultMergerTests
         {
             Groups = [group],
             Deleted = [new Tombstone { Id = deletedGroup.Id, DeletedAt = T0.AddDays(2) }],
-            Journal = [j3, j2Copy],
+            // An item older than a year is pruned from the merged journal.
+            Journal = [j3, j2Copy, new JournalEntry { At = T0.AddYears(-2) }],
         };
 
         var merged = VaultMerger.Merge(mine, theirs);

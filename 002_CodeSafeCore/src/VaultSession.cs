@@ -116,37 +116,28 @@ public sealed class VaultSession : IDisposable
         if (slot != 0 && hardwareKey is null) throw new HardwareKeyRequiredException(slot);
         // The header decides whether a hardware answer is part of the secret; a key offered for a
         // vault without a slot is not asked.
-        var response = slot == 0 ? null : HardwareKeyChallenge.Ask(hardwareKey!, salt);
-        var secret = VaultFormat.ComposeSecret(password, keyFile, response);
-        byte[]? passwordKey = null;
-        try
-        {
-            passwordKey = VaultFormat.DeriveKey(secret, salt, kdf);
-            return VaultFormat.UnwrapDataKey(file, passwordKey);
-        }
-        finally
-        {
-            CryptographicOperations.ZeroMemory(secret);
-            if (passwordKey is not null) CryptographicOperations.ZeroMemory(passwordKey);
-            if (response is not null) CryptographicOperations.ZeroMemory(response);
-        }
+        var passwordKey = PasswordKey(password, keyFile, slot == 0 ? null : hardwareKey, kdf, salt);
+        try { return VaultFormat.UnwrapDataKey(file, passwordKey); }
+        finally { CryptographicOperations.ZeroMemory(passwordKey); }
     }
 
     /// <summary>Baut einen Schlüsselblock für diese Zugangsdaten; der Hardware-Schlüssel antwortet auf das neue Salz.</summary>
     private static byte[] BuildKeyBlock(string password, byte[]? keyFile, IChallengeResponseKey? hardwareKey, KdfParameters kdf, byte[] salt, byte[] dataKey)
     {
+        var passwordKey = PasswordKey(password, keyFile, hardwareKey, kdf, salt);
+        try { return VaultFormat.BuildKeyBlock(kdf, salt, passwordKey, dataKey, hardwareKey?.Slot ?? 0); }
+        finally { CryptographicOperations.ZeroMemory(passwordKey); }
+    }
+
+    /// <summary>Der Schlüssel, der den Datenschlüssel umhüllt, aus Passwort, Schlüsseldatei und Hardware-Antwort abgeleitet.</summary>
+    private static byte[] PasswordKey(string password, byte[]? keyFile, IChallengeResponseKey? hardwareKey, KdfParameters kdf, byte[] salt)
+    {
         var response = hardwareKey is null ? null : HardwareKeyChallenge.Ask(hardwareKey, salt);
         var secret = VaultFormat.ComposeSecret(password, keyFile, response);
-        byte[]? passwordKey = null;
-        try
-        {
-            passwordKey = VaultFormat.DeriveKey(secret, salt, kdf);
-            return VaultFormat.BuildKeyBlock(kdf, salt, passwordKey, dataKey, hardwareKey?.Slot ?? 0);
-        }
+        try { return VaultFormat.DeriveKey(secret, salt, kdf); }
         finally
         {
             CryptographicOperations.ZeroMemory(secret);
-            if (passwordKey is not null) CryptographicOperations.ZeroMemory(passwordKey);
             if (response is not null) CryptographicOperations.ZeroMemory(response);
         }
     }

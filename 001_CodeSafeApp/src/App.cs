@@ -13,16 +13,17 @@ public sealed class App : Application
     [STAThread]
     public static void Main(string[] args)
     {
-        AppSettings.Load();
+        bool helpShots = args.Length >= 2 && args[0] == "--hilfebilder";
+        // The help pictures show the defaults, not the user's settings, and never change the file.
+        if (helpShots) AppSettings.ReadOnly = true;
+        else AppSettings.Load();
         Localizer.Set(AppSettings.Current.Language);
         // ThemeManager works on Application.Current, so the application object comes first.
         var app = new App { ShutdownMode = ShutdownMode.OnMainWindowClose };
         ThemeManager.Apply(AppSettings.Current.Theme);
 
-        if (args.Length >= 2 && args[0] == "--hilfebilder")
+        if (helpShots)
         {
-            // The sample run must not change the user's settings file.
-            AppSettings.ReadOnly = true;
             var folder = Path.GetFullPath(args[1]);
             // HelpShots awaits the dispatcher, so it starts once the application runs.
             app.Startup += (_, _) => HelpShots.Run(folder);

@@ -146,8 +146,6 @@ public sealed class MainWindow : Window
         return border;
     }
 
-    // ---------------------------------------------------------------- Listen
-
     /// <summary>
     /// Rebuilds the navigation from the current vault and keeps the chosen item (by kind, group id
     /// or tag), falling back to «all».
@@ -194,8 +192,6 @@ public sealed class MainWindow : Window
         // always shown afresh.
         ShowEntry();
     }
-
-    // ---------------------------------------------------------------- Eintrag
 
     /// <summary>Shows the chosen entry's fields, 2FA code, custom fields and attachments.</summary>
     private void ShowEntry()
@@ -323,8 +319,6 @@ public sealed class MainWindow : Window
         { Dialogs.Error(this, Localizer.Format("Der Anhang konnte nicht gespeichert werden: {0}", ex.Message)); }
     }
 
-    // ---------------------------------------------------------------- Speichern, Journal
-
     private void Log(string action, string subject = "", string detail = "") =>
         Vault.Journal.Add(new JournalEntry { Action = action, Subject = subject, Detail = detail });
 
@@ -349,8 +343,6 @@ public sealed class MainWindow : Window
         finally { Refresh(); }
     }
 
-    // ---------------------------------------------------------------- Menü
-
     private void OpenMenu()
     {
         var menu = new ContextMenu { PlacementTarget = MoreButton, Placement = PlacementMode.Bottom };
@@ -367,7 +359,7 @@ public sealed class MainWindow : Window
         menu.Items.Add(new Separator());
         Item(Localizer.Localize("Schlüsseldatei…"), () => OpenKeyFile(false));
         if (_session.UsesKeyFile) Item(Localizer.Localize("Schlüsseldatei entfernen…"), () => OpenKeyFile(true));
-        Item(Localizer.Localize("YubiKey…"), () => new YubiKeyWindow(_session) { Owner = this }.ShowDialog());
+        Item(Localizer.Localize("YubiKey…"), OpenYubiKey);
         menu.Items.Add(new Separator());
         Item(Localizer.Localize("KeePass-Datei importieren…"), ImportKdbx);
         Item(Localizer.Localize("CSV importieren…"), ImportCsv);
@@ -386,7 +378,8 @@ public sealed class MainWindow : Window
         TagManagerWindow? window = null;
         window = new TagManagerWindow(Vault, tag => RenameTag(window!, tag), tag => RemoveTag(window!, tag)) { Owner = this };
         window.ShowDialog();
-        if (Vault.Modified != before) Save();
+        // A lock while a dialog was open has already saved and given the session back.
+        if (!_closing && Vault.Modified != before) Save();
     }
 
     private bool RenameTag(Window owner, string tag)
@@ -406,9 +399,11 @@ public sealed class MainWindow : Window
 
     private bool RemoveTag(Window owner, string tag)
     {
-        if (!Dialogs.Confirm(owner, Localizer.Format("Den Tag «{0}» von allen Einträgen entfernen? Die Einträge bleiben.", tag))
-            || ReplaceTag(tag, "") == 0)
+        if (!Dialogs.Confirm(owner, Localizer.Format("Den Tag «{0}» von allen Einträgen entfernen? Die Einträge bleiben.", tag)))
             return false;
+        int count = ReplaceTag(tag, "");
+        if (count == 0) return false;
+        Log(Localizer.Localize("Tag entfernt"), tag, Localizer.Format("{0} Einträge", count));
         return true;
     }
 
@@ -436,8 +431,19 @@ public sealed class MainWindow : Window
     {
         bool before = _session.UsesKeyFile;
         new KeyFileWindow(_session, remove) { Owner = this }.ShowDialog();
-        if (_session.UsesKeyFile == before) return;
+        if (_closing || _session.UsesKeyFile == before) return;
         Log(before ? Localizer.Localize("Schlüsseldatei ausgeschaltet") : Localizer.Localize("Schlüsseldatei eingeschaltet"),
+            "", Localizer.Localize("zweiter Faktor"));
+        Save();
+    }
+
+    /// <summary>As with the key file: switching the YubiKey on or off is noted in the journal.</summary>
+    private void OpenYubiKey()
+    {
+        int before = _session.HardwareSlot;
+        new YubiKeyWindow(_session) { Owner = this }.ShowDialog();
+        if (_closing || _session.HardwareSlot == before) return;
+        Log(before == 0 ? Localizer.Localize("YubiKey eingeschaltet") : Localizer.Localize("YubiKey ausgeschaltet"),
             "", Localizer.Localize("zweiter Faktor"));
         Save();
     }
@@ -464,7 +470,11 @@ public sealed class MainWindow : Window
         catch (FormatException ex) { Dialogs.Error(this, ex.Message); return; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { Dialogs.Error(this, Localizer.Format("Die Datei konnte nicht gelesen werden: {0}", ex.Message)); return; }
-        if (r.Imported > 0) Save();
+        if (r.Imported > 0)
+        {
+            Log(Localizer.Localize("CSV-Import"), "", Localizer.Format("{0} Einträge", r.Imported));
+            Save();
+        }
         Info(Localizer.Format("{0} Einträge importiert.", r.Imported)
              + (r.Skipped > 0 ? "\n" + Localizer.Format("{0} Zeilen ohne Titel und Passwort übersprungen.", r.Skipped) : "")
              + Groups(r.CreatedGroups));
@@ -491,8 +501,6 @@ public sealed class MainWindow : Window
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { Dialogs.Error(this, Localizer.Format("Der Export ist fehlgeschlagen: {0}", ex.Message)); }
     }
-
-    // ---------------------------------------------------------------- Sperren
 
     /// <summary>
     /// Each second: the 2FA code, and the idle check. Idle time counts from the window's opening at
@@ -540,7 +548,7 @@ public sealed class MainWindow : Window
             settings.WindowWidth = size.Width;
             settings.WindowHeight = size.Height;
         }
-        settings.WindowMaximized = WindowState == WindowState.Maximized;
+        if (WindowState != WindowState.Minimized) settings.WindowMaximized = WindowState == WindowState.Maximized;
         AppSettings.Save();
 
         _session.Dispose();

@@ -79,7 +79,9 @@ public sealed class StartWindow : DialogBase
             if (new NewVaultWindow { Owner = this }.ShowDialog() == true) Close();
         };
 
-        _open = AddButtons(Localizer.Localize("Öffnen"), OnOpen);
+        // Shown with Show, not ShowDialog, so a cancel button could not close the window; Enter still opens.
+        _open = AddButtons(Localizer.Localize("Öffnen"), OnOpen, isDefault: false);
+        _open.IsDefault = true;
         Loaded += (_, _) => { if (VaultPath.Text.Length > 0) _password.Focus(); else VaultPath.Focus(); };
     }
 

@@ -28,7 +28,7 @@ public sealed class MainWindow : Window
     private readonly StackPanel _detail = new() { Margin = new Thickness(24, 16, 24, 24) };
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
     private DateTime _openedAt = DateTime.UtcNow;
-    private bool _firstSave = true, _toStart, _closing;
+    private bool _firstSave = true, _toStart, _closing, _givenBack;
     private string? _lockDetail;
     private TotpSpec? _totp;
     private TextBlock _totpCode = new(), _totpLeft = new();
@@ -325,9 +325,12 @@ public sealed class MainWindow : Window
     /// <summary>
     /// Saves the session (the first save after opening also keeps a backup) and rebuilds the lists,
     /// since the vault may now be a merged instance. Errors are shown; false when nothing was saved.
+    /// Once a lock has saved and given the session back (a dialog may still be returning), nothing
+    /// more is saved: its data key is zeroed.
     /// </summary>
     private bool Save()
     {
+        if (_givenBack) return false;
         try
         {
             _session.Save(backup: _firstSave);
@@ -378,8 +381,7 @@ public sealed class MainWindow : Window
         TagManagerWindow? window = null;
         window = new TagManagerWindow(Vault, tag => RenameTag(window!, tag), tag => RemoveTag(window!, tag)) { Owner = this };
         window.ShowDialog();
-        // A lock while a dialog was open has already saved and given the session back.
-        if (!_closing && Vault.Modified != before) Save();
+        if (Vault.Modified != before) Save();
     }
 
     private bool RenameTag(Window owner, string tag)
@@ -431,7 +433,7 @@ public sealed class MainWindow : Window
     {
         bool before = _session.UsesKeyFile;
         new KeyFileWindow(_session, remove) { Owner = this }.ShowDialog();
-        if (_closing || _session.UsesKeyFile == before) return;
+        if (_session.UsesKeyFile == before) return;
         Log(before ? Localizer.Localize("Schlüsseldatei ausgeschaltet") : Localizer.Localize("Schlüsseldatei eingeschaltet"),
             "", Localizer.Localize("zweiter Faktor"));
         Save();
@@ -442,7 +444,7 @@ public sealed class MainWindow : Window
     {
         int before = _session.HardwareSlot;
         new YubiKeyWindow(_session) { Owner = this }.ShowDialog();
-        if (_closing || _session.HardwareSlot == before) return;
+        if (_session.HardwareSlot == before) return;
         Log(before == 0 ? Localizer.Localize("YubiKey eingeschaltet") : Localizer.Localize("YubiKey ausgeschaltet"),
             "", Localizer.Localize("zweiter Faktor"));
         Save();
@@ -551,6 +553,7 @@ public sealed class MainWindow : Window
         if (WindowState != WindowState.Minimized) settings.WindowMaximized = WindowState == WindowState.Maximized;
         AppSettings.Save();
 
+        _givenBack = true;
         _session.Dispose();
         if (!_toStart) return;
         var start = new StartWindow(_session.FilePath);

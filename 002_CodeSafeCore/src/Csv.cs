@@ -19,6 +19,7 @@ public static class CsvTransfer
     private static readonly string[] TotpCols = ["totp", "login_totp", "otp", "otpauth", "2fa"];
     private static readonly string[] TagCols = ["tags", "tag", "schlagwörter", "labels"];
     private static readonly string[] GroupCols = ["group", "folder", "gruppe", "ordner", "grouping"];
+    private const string FormulaStart = "=+-@\t\r";
 
     public static ImportResult Import(Vault vault, string csvText)
     {
@@ -46,8 +47,9 @@ public static class CsvTransfer
         foreach (var row in rows.Skip(1))
         {
             // Rows shorter than the header yield empty strings for missing cells instead of
-            // throwing.
-            string Get(int index) => index < 0 || index >= row.Count ? string.Empty : row[index];
+            // throwing. The apostrophe that Quote puts before a formula character is removed.
+            string Get(int index) => index < 0 || index >= row.Count ? string.Empty
+                : row[index].Length > 1 && row[index][0] == '\'' && FormulaStart.Contains(row[index][1]) ? row[index][1..] : row[index];
             if (row.All(string.IsNullOrWhiteSpace)) continue;
 
             var entry = new Entry
@@ -150,7 +152,7 @@ public static class CsvTransfer
     {
         value ??= string.Empty;
         // A leading =, +, -, @ or a tab lets Excel interpret the cell as a formula (spreadsheet injection).
-        if (value.Length > 0 && "=+-@\t\r".Contains(value[0])) value = "'" + value;
+        if (value.Length > 0 && FormulaStart.Contains(value[0])) value = "'" + value;
         // Every cell is quoted, with inner quotes doubled, so delimiters and line breaks in values
         // round-trip through Parse.
         return "\"" + value.Replace("\"", "\"\"") + "\"";

@@ -872,7 +872,7 @@ public static class KdbxImport
         {
             // Every read is bounds-checked here. A negative or oversized length from a hostile
             // file therefore becomes a format error and is never an out-of-range access.
-            if (n < 0 || Position + n > d.Length)
+            if (n < 0 || n > d.Length - Position)
                 throw new VaultFormatException(Texts.T("Die KeePass-Datei ist unvollständig oder beschädigt."));
             var span = d.AsSpan(Position, n);
             Position += n;

@@ -62,6 +62,7 @@ public class CsvTransferTests
     public void ExportThenImportKeepsEntries()
     {
         var vault = ImportAll();
+        vault.Entries.Add(new Entry { Title = "Bank", Password = new ProtectedValue("-pw+1"), Notes = "+49 30 1234" });
         var again = new Vault();
         CsvTransfer.Import(again, CsvTransfer.Export(vault));
 

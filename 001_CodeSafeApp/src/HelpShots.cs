@@ -45,7 +45,7 @@ public static class HelpShots
                 Directory.CreateDirectory(outDir);
                 File.WriteAllText(Path.Combine(outDir, "FEHLER.txt"), ex.ToString());
             }
-            catch (IOException) { }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             System.Windows.Application.Current.Shutdown(1);
         }
         finally

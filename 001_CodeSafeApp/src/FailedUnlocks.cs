@@ -3,7 +3,6 @@ using System.IO;
 
 namespace CodeSafe.App;
 
-//cs:public static class FailedUnlocks
 /// <summary>
 /// A forgotten master password is usually only noticed once you really need the
 /// safe again. By then the trace is gone. So every failed attempt is kept here,
@@ -27,7 +26,6 @@ public static class FailedUnlocks
     /// Switched off, nothing is recorded and nothing is read back.
     public static bool Disabled { get; set; }
 
-    //cs:public static void Record(string vaultPath)
     public static void Record(string vaultPath)
     {
         // Only I/O and access errors are swallowed below; any other exception still reaches the
@@ -59,7 +57,6 @@ public static class FailedUnlocks
         }
     }
 
-    //cs:public static IReadOnlyList<JournalEntry> Read()
     /// <summary>
     /// Reads the records back as journal entries, so the existing journal dialog
     /// can show them in the very same table instead of another window with the

@@ -78,7 +78,7 @@ public static class HelpShots
                          @"C:\Users\anna\Documents\CodeSafe\Family.codesafe");
         var name = D("Familie", "Family");
 
-        // 1) Beispiel-Tresor mit fertigen Einträgen erzeugen
+        // Beispiel-Tresor mit fertigen Einträgen erzeugen
         var demoDir = Path.Combine(_tempDir, lang);
         Directory.CreateDirectory(demoDir);
         // The real file lives in the temp folder under the sample password "demo". The small
@@ -87,7 +87,7 @@ public static class HelpShots
         FillDemo(session.Vault);
         session.Save(false);
 
-        // 2) Start-Fenster
+        // Start-Fenster
         var start = new StartWindow(session.FilePath);
         Place(start);
         // The text box shows a tidy user path instead of the real temp path.
@@ -96,7 +96,7 @@ public static class HelpShots
         await Shot(start, "start");
         start.Hide();
 
-        // 3) Neuen Tresor anlegen
+        // Neuen Tresor anlegen
         var nv = new NewVaultWindow();
         Place(nv);
         nv.Show();
@@ -112,7 +112,7 @@ public static class HelpShots
         // Das Hauptfenster des vorigen Durchlaufs ausblenden.
         previous?.Hide();
 
-        // 4) Tresor öffnen
+        // Tresor öffnen
         var main = new MainWindow(session, 0);
         Place(main);
         main.Width = 1280; main.Height = 800;
@@ -141,12 +141,12 @@ public static class HelpShots
         // The filter is cleared, so the later shots show the full list.
         main.Search.Text = "";
 
-        // 5) Eintrag mit Zwei-Faktor-Code
+        // Eintrag mit Zwei-Faktor-Code
         SelectNav(main, "all");
         SelectEntry(main, D("Krankenkasse", "Health insurance"));
         await Shot(main, "zwei-faktor");
 
-        // 6) Zusatzmenü
+        // Zusatzmenü
         main.MoreButton.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         var menu = main.MoreButton.ContextMenu;
         await Idle();
@@ -163,7 +163,7 @@ public static class HelpShots
         // An empty string opens the two-factor dialog without a prefilled secret.
         await Dialog(new TotpWindow("") { Owner = main }, "zwei-faktor-einrichten");
 
-        // 8) Zum Abschluss das Hauptfenster einmal im hellen Aussehen.
+        // Zum Abschluss das Hauptfenster einmal im hellen Aussehen.
         ThemeManager.Apply("Hell");
         SelectNav(main, "all");
         SelectEntry(main, entryTitle);

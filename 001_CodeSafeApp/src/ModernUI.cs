@@ -10,9 +10,6 @@ namespace CodeSafe.App;
 /// Keeps the fixed spacing on the left and right of a form box and only sizes it
 /// along its height, so the box cannot be pulled away sideways and the spacing to
 /// the window edge stays exactly as it is.
-//cs:public sealed class VerticalOnlyConverter : IValueConverter
-//cs:public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-//cs:public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 public sealed class VerticalOnlyConverter : IValueConverter
 {
     /// <summary>
@@ -28,10 +25,8 @@ public sealed class VerticalOnlyConverter : IValueConverter
         throw new NotSupportedException();
 }
 
-//cs:public sealed record NavItem(string Kind, string Name, string Icon, int Count, Group? Group = null, string? TagName = null)
 /// One entry of the group tree.
 public sealed record NavItem(string Kind, string Name, string Icon, int Count, Group? Group = null, string? TagName = null);
 
 /// One entry of the middle list.
-//cs:public sealed record EntryItem(Entry Entry, string Title, string Subtitle, string Initial, string Badge)
 public sealed record EntryItem(Entry Entry, string Title, string Subtitle, string Initial, string Badge);

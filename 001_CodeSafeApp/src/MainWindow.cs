@@ -459,7 +459,7 @@ public sealed class MainWindow : Window
         Save();
         Info(Localizer.Format("{0} Einträge importiert.", r.Imported)
              + (r.SkippedRecycleBin > 0 ? "\n" + Localizer.Format("{0} Einträge aus dem Papierkorb übersprungen.", r.SkippedRecycleBin) : "")
-             + (r.Attachments > 0 ? "\n" + Localizer.Format("{0} Anhänge nicht übernommen (fehlend oder zu gross).", r.Attachments) : "")
+             + (r.SkippedAttachments > 0 ? "\n" + Localizer.Format("{0} Anhänge nicht übernommen (fehlend oder zu gross).", r.SkippedAttachments) : "")
              + Groups(r.CreatedGroups));
     }
 

@@ -145,7 +145,7 @@ public static class KdbxImport
         var attachments = new List<byte[]>();
         int innerAlgorithm;
         byte[] innerKey;
-        byte[] sliced;
+        byte[] xml;
 
         if (major == 3)
         {
@@ -164,8 +164,8 @@ public static class KdbxImport
                 !CryptographicOperations.FixedTimeEquals(payload.AsSpan(0, 32), h.StreamStart))
                 throw new KdbxCredentialsException();
 
-            sliced = ReadHashedBlocks(payload.AsSpan(32));
-            if (h.Compressed) sliced = Gunzip(sliced);
+            xml = ReadHashedBlocks(payload.AsSpan(32));
+            if (h.Compressed) xml = Gunzip(xml);
 
             innerKey = h.InnerKey ?? throw new VaultFormatException(Texts.T("Die KeePass-Datei ist beschädigt."));
             innerAlgorithm = h.InnerAlgorithm;
@@ -218,7 +218,7 @@ public static class KdbxImport
                 else if (type == 3 && data.Length >= 1) attachments.Add(data[1..]);
             }
             // Only the bytes after the inner header are XML.
-            sliced = payload.AsSpan(pr.Position).ToArray();
+            xml = payload.AsSpan(pr.Position).ToArray();
         }
 
         // These are cleared only on success. If an exception is thrown above, the buffers are left
@@ -236,7 +236,7 @@ public static class KdbxImport
                 XmlResolver = null,
                 MaxCharactersFromEntities = 0,
             };
-            using var reader = XmlReader.Create(new MemoryStream(sliced), settings);
+            using var reader = XmlReader.Create(new MemoryStream(xml), settings);
             doc = XDocument.Load(reader);
         }
         catch (XmlException)
@@ -245,7 +245,7 @@ public static class KdbxImport
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(sliced);
+            CryptographicOperations.ZeroMemory(xml);
         }
 
         // This must run before the attachment pool is rebuilt. The rebuilt Binary elements carry
@@ -611,7 +611,7 @@ public static class KdbxImport
 
         var recycleBin = doc.Root?.Element("Meta")?.Element("RecycleBinUUID")?.Value;
         var created = new List<string>();
-        int imported = 0, skippedBin = 0, attachments = 0, attachmentsImported = 0;
+        int imported = 0, skippedBin = 0, skippedAttachments = 0, attachmentsImported = 0;
         var pool = BinaryPool(doc);
 
         // Each attachment is capped at 20 MiB, and the whole copy may not push
@@ -665,7 +665,7 @@ public static class KdbxImport
                     // itself is still copied.
                     if (hash is null || !pool.TryGetValue(hash, out var data) ||
                         data.Length > MaxAttachment || attachmentBudget + data.Length > MaxVaultAttachments)
-                    { attachments++; continue; }
+                    { skippedAttachments++; continue; }
                     entry.Attachments.Add(new Attachment
                     {
                         Name = Attachment.CleanName(name), Data = data.ToArray(), Added = entry.Modified,
@@ -692,7 +692,7 @@ public static class KdbxImport
         ResolveReferences(byKeePassId.Values, byKeePassId);
 
         if (imported > 0) vault.Touch();
-        return new KdbxImportResult(imported, skippedBin, attachments, created, attachmentsImported);
+        return new KdbxImportResult(imported, skippedBin, skippedAttachments, created, attachmentsImported);
     }
 
     /// <summary>
@@ -736,7 +736,7 @@ public static class KdbxImport
     {
         foreach (var entry in entries.ToList())
         {
-            string One(string text, int depth)
+            string Resolve(string text, int depth)
             {
                 // The depth limit stops reference cycles. A chain deeper than five is left with
                 // its placeholder text.
@@ -753,17 +753,17 @@ public static class KdbxImport
                         "A" => target.Url,
                         _ => target.Notes,
                     };
-                    return One(value, depth + 1); // referenced entries may themselves use placeholders
+                    return Resolve(value, depth + 1); // referenced entries may themselves use placeholders
                 });
             }
 
             var password = entry.Password.Reveal();
-            var resolved = One(password, 0);
+            var resolved = Resolve(password, 0);
             // A new ProtectedValue is only created when something was actually replaced.
             if (resolved != password) entry.Password = new ProtectedValue(resolved);
-            entry.Username = One(entry.Username, 0);
-            entry.Url = One(entry.Url, 0);
-            entry.Notes = One(entry.Notes, 0);
+            entry.Username = Resolve(entry.Username, 0);
+            entry.Url = Resolve(entry.Url, 0);
+            entry.Notes = Resolve(entry.Notes, 0);
         }
     }
 
@@ -843,16 +843,16 @@ public static class KdbxImport
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
         // An ISO date without a zone is read as UTC.
-        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var dates)) return dates;
+        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var date)) return date;
         try
         {
             var bytes = Convert.FromBase64String(value);
             if (bytes.Length != 8) return null;
-            var ticks = BinaryPrimitives.ReadInt64LittleEndian(bytes);
+            var seconds = BinaryPrimitives.ReadInt64LittleEndian(bytes);
             // The upper bound is the number of seconds up to the end of year 9999. A larger value
             // would overflow DateTime.
-            if (ticks < 0 || ticks > 315537897599L) return null;
-            return new DateTimeOffset(DateTime.MinValue.AddSeconds(ticks), TimeSpan.Zero);
+            if (seconds < 0 || seconds > 315537897599L) return null;
+            return new DateTimeOffset(DateTime.MinValue.AddSeconds(seconds), TimeSpan.Zero);
         }
         catch (FormatException) { return null; }
     }

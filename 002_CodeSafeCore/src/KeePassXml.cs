@@ -13,6 +13,6 @@ public sealed class KdbxCredentialsException : Exception
 }
 
 /// <summary>
-/// Attachments and AttachmentsImported are separate counts; the latter defaults to zero.
+/// SkippedAttachments and AttachmentsImported are separate counts; the latter defaults to zero.
 /// </summary>
-public sealed record KdbxImportResult(int Imported, int SkippedRecycleBin, int Attachments, IReadOnlyList<string> CreatedGroups, int AttachmentsImported = 0);
+public sealed record KdbxImportResult(int Imported, int SkippedRecycleBin, int SkippedAttachments, IReadOnlyList<string> CreatedGroups, int AttachmentsImported = 0);

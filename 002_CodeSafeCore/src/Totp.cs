@@ -140,19 +140,19 @@ public static class Totp
         // KeeTrayTOTP: TOTP Seed (Base32) + settings like "30;6" or "30;S".
         if (Str("TOTP Seed") is { } seed)
         {
-            string? period = null, mode = null;
+            string? period = null, digits = null;
             if (Str("TOTP Settings") is { } settings)
             {
                 // The first part is the period and the second the digit count, so "30;6" gives 30
                 // s and 6 digits.
                 var parts = settings.Split(';');
                 period = parts.ElementAtOrDefault(0);
-                string? third = parts.ElementAtOrDefault(1);
-                if (third == "S") return null; // Steam codes are not plain TOTP
-                mode = third;
+                string? second = parts.ElementAtOrDefault(1);
+                if (second == "S") return null; // Steam codes are not plain TOTP
+                digits = second;
             }
-            if (TryDecode(() => Base32Decode(seed)) is { } s4)
-                return Make(s4, mode, period, null, "", "")?.ToUri();
+            if (TryDecode(() => Base32Decode(seed)) is { } seedSecret)
+                return Make(seedSecret, digits, period, null, "", "")?.ToUri();
         }
         return null;
     }

@@ -6,7 +6,7 @@ using NSec.Cryptography;
 
 namespace CodeSafe.Core;
 
-/// <summary>Zusammensetzung und Ver- bzw. Entschlüsselung einer .csafe-Datei.</summary>
+/// <summary>Zusammensetzung und Ver- bzw. Entschlüsselung einer .codesafe-Datei.</summary>
 /// <remarks>
 /// Die Datei enthält zwei AEAD-Umschläge: den ersten mit einem passwortgebundenen Schlüssel, der
 /// den zufälligen Datenschlüssel trägt, den zweiten mit dem Datenschlüssel, der die verpackte
@@ -75,22 +75,22 @@ public static class VaultFormat
         // nothing else.
         if (keyFile is null && hardwareResponse is null) return passwordBytes;
 
-        var blockHash = keyFile is null ? null : SHA256.HashData(keyFile);
+        var keyFileHash = keyFile is null ? null : SHA256.HashData(keyFile);
         try
         {
             var composed = new byte[passwordBytes.Length
-                + (blockHash is null ? 0 : 1 + blockHash.Length)
+                + (keyFileHash is null ? 0 : 1 + keyFileHash.Length)
                 + (hardwareResponse is null ? 0 : 1 + hardwareResponse.Length)];
             passwordBytes.CopyTo(composed, 0);
             var at = passwordBytes.Length;
-            if (blockHash is not null)
+            if (keyFileHash is not null)
             {
                 // Distinct separator bytes keep "password + key file" and "password + hardware
                 // response" from composing to the same bytes. The key file part is always a
                 // 32-byte hash, so where the hardware part starts is fixed.
                 composed[at++] = 31; // Trenner vor der Prüfsumme der Schlüsseldatei
-                blockHash.CopyTo(composed, at);
-                at += blockHash.Length;
+                keyFileHash.CopyTo(composed, at);
+                at += keyFileHash.Length;
             }
             if (hardwareResponse is not null)
             {
@@ -104,7 +104,7 @@ public static class VaultFormat
             // The intermediates are wiped. The returned array belongs to the caller, who is
             // responsible for clearing it.
             CryptographicOperations.ZeroMemory(passwordBytes);
-            if (blockHash is not null) CryptographicOperations.ZeroMemory(blockHash);
+            if (keyFileHash is not null) CryptographicOperations.ZeroMemory(keyFileHash);
         }
     }
 

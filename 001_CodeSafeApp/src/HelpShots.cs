@@ -83,7 +83,7 @@ public static class HelpShots
         Directory.CreateDirectory(demoDir);
         // The real file lives in the temp folder under the sample password "demo". The small
         // key-derivation parameters keep creation fast.
-        var session = VaultSession.Create(Path.Combine(demoDir, name + ".codesafe"), "demo", null, new(8192, 1), name);
+        var session = VaultSession.Create(Path.Combine(demoDir, name + ".codesafe"), "demo", null, new(KdfParameters.MinMemoryKiB, KdfParameters.MinPasses), name);
         FillDemo(session.Vault);
         session.Save(false);
 

@@ -17,9 +17,6 @@ public sealed class ThemeSwitch : StackPanel
 
     public ThemeSwitch()
     {
-        // Capturing the instance lets the Unloaded handler remove the same Sync delegate that
-        // Loaded added.
-        ThemeSwitch owner = this;
         Orientation = Orientation.Horizontal;
         VerticalAlignment = VerticalAlignment.Center;
         _sun = Segment(SunIcon(), Localizer.Localize("Helles Design"), true);
@@ -33,10 +30,10 @@ public sealed class ThemeSwitch : StackPanel
         // theme that is already active.
         Loaded += (_, _) =>
         {
-            ThemeManager.Changed += owner.Sync;
-            owner.Sync();
+            ThemeManager.Changed += Sync;
+            Sync();
         };
-        Unloaded += (_, _) => ThemeManager.Changed -= owner.Sync;
+        Unloaded += (_, _) => ThemeManager.Changed -= Sync;
     }
 
     /// <summary>Wählt ein Design (sonst nichts) und merkt es sich.</summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace CodeSafe.Tests;
 
 /// <summary>
-/// The App's settings and failed-unlock log (no WPF), compiled in from 001_CodeSafeApp. They share
+/// The App's settings and failed-unlock log (no WPF), compiled in from CodeSafe.App. They share
 /// files beside the test assembly, so they run in this one class, one after another.
 /// </summary>
 public class AppRulesTests
